@@ -55,6 +55,7 @@ static class Programa
     System.Windows.Forms.Timer t = new System.Windows.Forms.Timer {Interval = 5000};
     t.Tick += (s, e) =>
     {
+      CopiaDelDia();
       // servidor stays null when another server already answered at startup, so every tick then
       // probes the port and starts a server only if nothing answers.
       if (!saliendo && (servidor == null || servidor.HasExited))
