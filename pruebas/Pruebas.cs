@@ -57,6 +57,9 @@ public class Pruebas : IDisposable
     string registro = Path.Combine(Datos, "registro.txt");
     Assert.True(Esperar(() => File.Exists(registro) && File.ReadAllText(registro).Contains("8085"), 5));
 
+    // La carpeta copias aparece en la primera vuelta del timer; antes el programa puede seguir
+    // esperando al servidor para abrir la ventana.
+    Assert.True(Esperar(() => Directory.Exists(Path.Combine(casa, "InvenCuadre", "copias")), 20));
     int servidor = Hijos(programa.Id).Single();
     Process.GetProcessById(servidor).Kill();
     Assert.True(Esperar(() => Hijos(programa.Id).Any(h => h != servidor) && (bool)Llamar("Responde"), 15));
