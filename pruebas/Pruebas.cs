@@ -66,6 +66,21 @@ public class Pruebas : IDisposable
   }
 
   [Fact]
+  public void SiNodeNoPrendeNoAvisaQueSeVolvioAPrender()
+  {
+    Correr("InvenCuadre.exe", "", false);
+    string caja = "";
+    Assert.True(Esperar(() => (caja = Xdotool("search --name ^InvenCuadre$")) != "", 15));
+    Xdotool("key --window " + caja + " Return");
+    // La primera vuelta del timer tampoco encuentra node.exe y muestra el error otra vez.
+    string otra = "";
+    Assert.True(Esperar(() => (otra = Xdotool("search --name ^InvenCuadre$")) != "" && otra != caja, 25));
+    Xdotool("key --window " + otra + " Return");
+    Thread.Sleep(2000);
+    Assert.Equal("", Xdotool("search --name prender"));
+  }
+
+  [Fact]
   public void HaceLaCopiaDelDiaAlPrender()
   {
     Directory.CreateDirectory(Datos);
@@ -138,17 +153,28 @@ public class Pruebas : IDisposable
       args.Select(a => a.GetType()).ToArray(), null).Invoke(null, args);
   }
 
-  Process Correr(string exe, string args)
+  Process Correr(string exe, string args, bool conStubs = true)
   {
     ProcessStartInfo si = new ProcessStartInfo("mono", "\"" + Path.Combine(BIN, exe) + "\" " + args) { UseShellExecute = false };
     foreach (string v in si.EnvironmentVariables.Keys.Cast<string>().Where(v => v.StartsWith("XDG_")).ToList())
       si.EnvironmentVariables.Remove(v);
     si.EnvironmentVariables["HOME"] = casa;
     si.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(casa, "tmp")).FullName;
-    si.EnvironmentVariables["PATH"] = STUBS + ":" + si.EnvironmentVariables["PATH"];
+    if (conStubs) si.EnvironmentVariables["PATH"] = STUBS + ":" + si.EnvironmentVariables["PATH"];
     Process p = Process.Start(si);
     prendidos.Add(p);
     return p;
+  }
+
+  /// <summary>Corre xdotool en la pantalla de las pruebas y devuelve lo que imprime.</summary>
+  static string Xdotool(string args)
+  {
+    using (Process p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+    {
+      string salida = p.StandardOutput.ReadToEnd().Trim();
+      p.WaitForExit();
+      return salida;
+    }
   }
 
   /// <summary>Ids de los procesos cuyo padre es el dado, leídos de /proc.</summary>

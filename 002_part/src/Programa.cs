@@ -62,9 +62,12 @@ static class Programa
       {
         if (!Responde())
         {
-          Arrancar();
-          icono.ShowBalloonTip(4000, "InvenCuadre",
-            "El servidor se había parado y se volvió a prender. No se perdió nada.", ToolTipIcon.Warning);
+          // El timer se para mientras Arrancar puede mostrar un error, así no se juntan las cajas.
+          t.Stop();
+          if (Arrancar())
+            icono.ShowBalloonTip(4000, "InvenCuadre",
+              "El servidor se había parado y se volvió a prender. No se perdió nada.", ToolTipIcon.Warning);
+          t.Start();
         }
       }
     };
@@ -85,7 +88,7 @@ static class Programa
   }
 
   // -- Servidor sin ventanas, sin consola ------------------------
-  static void Arrancar()
+  static bool Arrancar()
   {
     try
     {
@@ -109,11 +112,13 @@ static class Programa
       servidor.ErrorDataReceived  += (s,e) => { Anotar(reg, e.Data); };
       servidor.BeginOutputReadLine();
       servidor.BeginErrorReadLine();
+      return true;
     }
     catch (Exception ex)
     {
       MessageBox.Show("No se pudo prender InvenCuadre:\n\n" + ex.Message, "InvenCuadre",
         MessageBoxButtons.OK, MessageBoxIcon.Error);
+      return false;
     }
   }
 
