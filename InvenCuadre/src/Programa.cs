@@ -82,8 +82,7 @@ static class Programa
     // bare "node.exe" that Windows has to find by itself.
     string mío = Path.Combine(APP, "node", "node.exe");
     if (File.Exists(mío)) return mío;
-    string e = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-    string oficial = Path.Combine(e, "nodejs", "node.exe");
+    string oficial = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "nodejs", "node.exe");
     return File.Exists(oficial) ? oficial : "node.exe";
   }
 
