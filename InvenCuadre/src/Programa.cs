@@ -146,7 +146,7 @@ static class Programa
     try
     {
       // URL already ends in '/', so a leading slash on ruta is trimmed to avoid a doubled slash.
-      System.Net.HttpWebRequest r = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(URL + ruta.TrimStart('/'));
+      System.Net.WebRequest r = System.Net.WebRequest.Create(URL + ruta.TrimStart('/'));
       r.Timeout = 1500;
       // Without a proxy, requests to localhost go straight to the local server.
       r.Proxy = null;
