@@ -275,10 +275,10 @@ static class Programa
     // When the server does not answer, the text is empty and the plain exit question is shown.
     if (sesion == null) sesion = "";
     bool abierto = sesion.Contains("\"abierta\":true");
-    string dec = abierto
+    string pregunta = abierto
       ? "Hay un inventario ABIERTO. Lo contado está guardado, pero los escáneres no podrán pasar nada hasta que vuelvas a abrir el programa.\n\n¿Salir de todos modos?"
       : "Los escáneres no podrán conectarse hasta que vuelvas a abrir el programa.\n\n¿Salir?";
-    if (MessageBox.Show(dec, "Salir de InvenCuadre", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+    if (MessageBox.Show(pregunta, "Salir de InvenCuadre", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
       return;
 
     // Set before Kill so the next timer tick does not start the server again.
